@@ -39,6 +39,9 @@ class Program
             case "BeltaroConsultarNfse":
                 plugin.BeltaroConsultarNfse(Le<BeltaroConsultarNfseEnvio>(args[2]), args[1], null, ref resposta);
                 break;
+            case "BeltaroCancelarNfse":
+                plugin.BeltaroCancelarNfse(Le<BeltaroCancelarNfseEnvio>(args[2]), args[1], null, ref resposta);
+                break;
         }
         Console.WriteLine(resposta);
     }

@@ -49,6 +49,61 @@ namespace plugins
         // Envia o lote de RPS
         public void BeltaroEnviarLoteRpsSincrono(BeltaroEnviarLoteRpsEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, int tentativas, int intervalo, ref string resposta)
         {
+            Log.WriteLine("plugin_webiss2_gotardo BeltaroEnviarLoteRpsSincrono " + VERSAO);
+            nfse_webiss2_gotardo.EnviarLoteRpsEnvio envioConv = ConverteEnviarLoteRpsEnvio(envio);
+            System.IO.Stream s = new MemoryStream(500 * 1024);
+            XmlSerializer xsEnviar = new XmlSerializer(typeof(nfse_webiss2_gotardo.EnviarLoteRpsEnvio));
+            xsEnviar.Serialize(s, envioConv);
+            s.Seek(0, SeekOrigin.Begin);
+            byte[] dados = new byte[s.Length];
+            s.Read(dados, 0, (int)s.Length);
+            string msg = System.Text.Encoding.UTF8.GetString(dados);
+
+            Log.WriteLine("ENVIO convertido\r\n" + msg);
+
+            string resp = Transmite(url, certificado, "RecepcionarLoteRps", msg);
+
+            resp = resp.Replace("&lt;", "<");
+            resp = resp.Replace("&gt;", ">");
+            resp = resp.Replace("<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><soap:Body><RecepcionarLoteRpsResponse xmlns=\"http://nfse.abrasf.org.br\"><outputXML xmlns=\"\"><?xml version=\"1.0\" encoding=\"utf-8\"?>", "");
+            resp = resp.Replace("</outputXML></RecepcionarLoteRpsResponse></soap:Body></soap:Envelope>", "");
+
+            Log.WriteLine("RESPOSTA\r\n" + resp);
+
+            s = new MemoryStream(500 * 1024);
+            dados = System.Text.Encoding.UTF8.GetBytes(resp);
+
+            s.Write(dados, 0, dados.Length);
+            s.Seek(0, SeekOrigin.Begin);
+
+            XmlSerializer xsResposta = new XmlSerializer(typeof(nfse_webiss2_gotardo.EnviarLoteRpsResposta));
+            nfse_webiss2_gotardo.EnviarLoteRpsResposta respConv = (nfse_webiss2_gotardo.EnviarLoteRpsResposta)xsResposta.Deserialize(s);
+
+            // Só vale o protocolo desta resposta, não o de uma chamada anterior
+            protocolo = null;
+            nfsetipos.EnviarLoteRpsResposta resp2 = ConverteEnviarLoteRpsResposta(respConv);
+            s = new MemoryStream(500 * 1024);
+            xsEnviar = new XmlSerializer(typeof(nfsetipos.EnviarLoteRpsResposta));
+            xsEnviar.Serialize(s, resp2);
+            s.Seek(0, SeekOrigin.Begin);
+            dados = new byte[s.Length];
+            s.Read(dados, 0, (int)s.Length);
+            resposta = System.Text.Encoding.UTF8.GetString(dados);
+
+            // Com protocolo, consulta o lote até ele ser processado (Situacao 4)
+            for (int i = 0; protocolo != null && i < tentativas; i++)
+            {
+                System.Threading.Thread.Sleep(intervalo);
+                BeltaroConsultarLoteRpsEnvio consulta = new BeltaroConsultarLoteRpsEnvio();
+                consulta.ConsultarLoteRpsEnvio = new nfsetipos.ConsultarLoteRpsEnvio();
+                consulta.ConsultarLoteRpsEnvio.Prestador = new nfsetipos.tcIdentificacaoPrestador();
+                consulta.ConsultarLoteRpsEnvio.Prestador.CpfCnpj = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj;
+                consulta.ConsultarLoteRpsEnvio.Prestador.InscricaoMunicipal = envio.EnviarLoteRpsEnvio.LoteRps.InscricaoMunicipal;
+                consulta.ConsultarLoteRpsEnvio.Protocolo = protocolo;
+                BeltaroConsultarLoteRps(consulta, url, certificado, ref resposta);
+                if (resposta.Contains("<Situacao>4</Situacao>"))
+                    break;
+            }
         }
         // Consulta um lote de RPS enviado.
         public void BeltaroConsultarLoteRps(BeltaroConsultarLoteRpsEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, ref string resposta)
@@ -101,10 +156,13 @@ namespace plugins
                 XmlNodeList oNL = doc2.GetElementsByTagName("CompNfse", "*");
                 if (oNL != null && oNL.Count > 0)
                 {
-                    // Situacao 4 is returned whenever any CompNfse element appears, and only the
-                    // first invoice is rebuilt, because MontaCompNfse reads index 0 of each tag
-                    // list. A batch with several invoices still yields a single CompNfse.
-                    resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse>" + MontaCompNfse(resp, envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item) + "</ListaNfse></ConsultarLoteRpsResposta>";
+                    // Situacao 4 is returned whenever any CompNfse element appears. MontaCompNfse
+                    // reads index 0 of each tag list, so each invoice is rebuilt from its own
+                    // CompNfse element.
+                    string compNfse = "";
+                    foreach (System.Xml.XmlNode oNode in oNL)
+                        compNfse += MontaCompNfse(oNode.OuterXml, envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item);
+                    resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse>" + compNfse + "</ListaNfse></ConsultarLoteRpsResposta>";
                 }
                 else
                 {
@@ -266,6 +324,56 @@ namespace plugins
             // The log writes resp, the raw cleaned reply, not the converted resposta.
             Log.WriteLine("RESPOSTA convertida\r\n" + resp);
         }
+        // Cancela uma nota fiscal.
+        public void BeltaroCancelarNfse(BeltaroCancelarNfseEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, ref string resposta)
+        {
+            Log.WriteLine("plugin_webiss2_gotardo BeltaroCancelarNfse " + VERSAO);
+
+            nfse_webiss2_gotardo.CancelarNfseEnvio envioConv = ConverteCancelarNfseEnvio(envio);
+            System.IO.Stream s = new MemoryStream(500 * 1024);
+            XmlSerializer xsEnviar = new XmlSerializer(typeof(nfse_webiss2_gotardo.CancelarNfseEnvio));
+            xsEnviar.Serialize(s, envioConv);
+            s.Seek(0, SeekOrigin.Begin);
+            byte[] dados = new byte[s.Length];
+            s.Read(dados, 0, (int)s.Length);
+            string msg = System.Text.Encoding.UTF8.GetString(dados);
+
+            Log.WriteLine("ENVIO convertido\r\n" + msg);
+
+            string resp = Transmite(url, certificado, "CancelarNfse", msg);
+
+            resp = resp.Replace("&lt;", "<");
+            resp = resp.Replace("&gt;", ">");
+            resp = resp.Replace("<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><soap:Body><CancelarNfseResponse xmlns=\"http://nfse.abrasf.org.br\"><outputXML xmlns=\"\"><?xml version=\"1.0\" encoding=\"utf-8\"?>", "");
+            resp = resp.Replace("</outputXML></CancelarNfseResponse></soap:Body></soap:Envelope>", "");
+
+            Log.WriteLine("RESPOSTA\r\n" + resp);
+
+            try
+            {
+                XmlDocument doc2 = new XmlDocument();
+                doc2.XmlResolver = null;
+                doc2.LoadXml(resp);
+                XmlNodeList oNL = doc2.GetElementsByTagName("Confirmacao", "*");
+                if (oNL != null && oNL.Count > 0)
+                {
+                    resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + MontaRetCancelamento(resp, envio) + "</CancelarNfseResposta>";
+                }
+                else
+                {
+                    resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">"
+                        + "<ListaMensagemRetorno>" + montaMensagemRetorno(resp) + "</ListaMensagemRetorno>"
+                    + "</CancelarNfseResposta>";
+                }
+            }
+            catch (Exception e)
+            {
+                Log.WriteLine("Nota com erro 2: catch: " + e.Message);
+                resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">"
+                        + "<ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Erro de exceção no plugin_webiss2_gotardo</Mensagem><Correcao>" + e.Message + "</Correcao></MensagemRetorno></ListaMensagemRetorno>"
+                    + "</CancelarNfseResposta>";
+            }
+        }
 
         // Transmite um xml
         private string Transmite(string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, string operacao, string xml)
@@ -279,6 +387,7 @@ namespace plugins
             Log.WriteLine("Soap: " + soap);
 
             System.Net.HttpWebRequest wr = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
+            wr.ServerCertificateValidationCallback = ValidaCertificado;
             // The client certificate is attached only for https URLs. The prefix test is
             // case-insensitive because of ToLower.
             if (url.ToLower().StartsWith("https"))
@@ -634,15 +743,18 @@ namespace plugins
             else if (orig.Item.GetType() == typeof(nfse_webiss2_gotardo.ConsultarNfseFaixaRespostaListaNfse))
             {
                 dest.Item = new nfsetipos.ConsultarNfseFaixaRespostaListaNfse();
-                nfsetipos.tcCompNfse[] nfses = new nfsetipos.tcCompNfse[1];
-                nfses[0] = new nfsetipos.tcCompNfse();
                 nfse_webiss2_gotardo.ConsultarNfseFaixaRespostaListaNfse respCons = ((nfse_webiss2_gotardo.ConsultarNfseFaixaRespostaListaNfse)orig.Item);
-                nfses[0].Nfse = new nfsetipos.tcNfse();
-                nfses[0].Nfse.versao = "2.00";
-                nfses[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                nfse_webiss2_gotardo.tcInfNfse nfseOrig = (respCons.CompNfse[0].Nfse).InfNfse;
-                nfsetipos.tcInfNfse nfseDest = nfses[0].Nfse.InfNfse;
-                ConverteNfse(nfseOrig, nfseDest);
+                nfsetipos.tcCompNfse[] nfses = new nfsetipos.tcCompNfse[respCons.CompNfse.Length];
+                for (int i = 0; i < nfses.Length; i++)
+                {
+                    nfses[i] = new nfsetipos.tcCompNfse();
+                    nfses[i].Nfse = new nfsetipos.tcNfse();
+                    nfses[i].Nfse.versao = "2.00";
+                    nfses[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                    nfse_webiss2_gotardo.tcInfNfse nfseOrig = (respCons.CompNfse[i].Nfse).InfNfse;
+                    nfsetipos.tcInfNfse nfseDest = nfses[i].Nfse.InfNfse;
+                    ConverteNfse(nfseOrig, nfseDest);
+                }
                 ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)dest.Item).CompNfse = nfses;
             }
 
@@ -775,11 +887,11 @@ namespace plugins
                 nfseDest.ValoresNfse.ValorIssSpecified = false;
 
                 // Valor líquido da nota
-                nfseDest.ValoresNfse.ValorLiquidoNfse = infOrig.Servico.Valores.ValorServicos - (infOrig.Servico.Valores.ValorPisSpecified ? 0 : infOrig.Servico.Valores.ValorPis)
-                                                                                               - (infOrig.Servico.Valores.ValorCofinsSpecified ? 0 : infOrig.Servico.Valores.ValorCofins)
-                                                                                               - (infOrig.Servico.Valores.ValorInssSpecified ? 0 : infOrig.Servico.Valores.ValorInss)
-                                                                                               - (infOrig.Servico.Valores.ValorIrSpecified ? 0 : infOrig.Servico.Valores.ValorIr)
-                                                                                               - (infOrig.Servico.Valores.ValorCsllSpecified ? 0 : infOrig.Servico.Valores.ValorCsll);
+                nfseDest.ValoresNfse.ValorLiquidoNfse = infOrig.Servico.Valores.ValorServicos - (infOrig.Servico.Valores.ValorPisSpecified ? infOrig.Servico.Valores.ValorPis : 0)
+                                                                                               - (infOrig.Servico.Valores.ValorCofinsSpecified ? infOrig.Servico.Valores.ValorCofins : 0)
+                                                                                               - (infOrig.Servico.Valores.ValorInssSpecified ? infOrig.Servico.Valores.ValorInss : 0)
+                                                                                               - (infOrig.Servico.Valores.ValorIrSpecified ? infOrig.Servico.Valores.ValorIr : 0)
+                                                                                               - (infOrig.Servico.Valores.ValorCsllSpecified ? infOrig.Servico.Valores.ValorCsll : 0);
             }
 
             nfseDest.ValorCreditoSpecified = false;
