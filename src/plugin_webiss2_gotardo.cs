@@ -644,7 +644,7 @@ namespace plugins
             sbyte ibSituacao = orig.Situacao;
 
             // Se a resposta for de mensagens de erro
-            if (orig.Item.GetType() == typeof(nfse_webiss2_gotardo.tcMensagemRetorno[]))
+            if (orig.Item.GetType() == typeof(nfse_webiss2_gotardo.ListaMensagemRetorno))
             {
                 dest.Item = new nfsetipos.ListaMensagemRetorno();
                 ConverteListaMensagemRetorno(psXml, (nfsetipos.ListaMensagemRetorno)dest.Item, ref ibSituacao);
@@ -660,18 +660,20 @@ namespace plugins
             else if (orig.Item.GetType() == typeof(nfse_webiss2_gotardo.ConsultarLoteRpsRespostaListaNfse))
             {
                 dest.Item = new nfsetipos.ConsultarLoteRpsRespostaListaNfse();
-                // Only CompNfse[0] is converted, so a list of several invoices becomes a
-                // one-element list. An empty CompNfse array throws here.
-                nfsetipos.tcCompNfse[] nfses = new nfsetipos.tcCompNfse[1];
-                nfses[0] = new nfsetipos.tcCompNfse();
+                // Every CompNfse is converted. A ListaNfse without any CompNfse throws here.
                 nfse_webiss2_gotardo.ConsultarLoteRpsRespostaListaNfse respCons = ((nfse_webiss2_gotardo.ConsultarLoteRpsRespostaListaNfse)orig.Item);
-                nfses[0].Nfse = new nfsetipos.tcNfse();
-                // The host's version label is fixed at "2.00", whatever the service sent.
-                nfses[0].Nfse.versao = "2.00";
-                nfses[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                nfse_webiss2_gotardo.tcInfNfse nfseOrig = (respCons.CompNfse[0].Nfse).InfNfse;
-                nfsetipos.tcInfNfse nfseDest = nfses[0].Nfse.InfNfse;
-                ConverteNfse(nfseOrig, nfseDest);
+                nfsetipos.tcCompNfse[] nfses = new nfsetipos.tcCompNfse[respCons.CompNfse.Length];
+                for (int i = 0; i < nfses.Length; i++)
+                {
+                    nfses[i] = new nfsetipos.tcCompNfse();
+                    nfses[i].Nfse = new nfsetipos.tcNfse();
+                    // The host's version label is fixed at "2.00", whatever the service sent.
+                    nfses[i].Nfse.versao = "2.00";
+                    nfses[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                    nfse_webiss2_gotardo.tcInfNfse nfseOrig = (respCons.CompNfse[i].Nfse).InfNfse;
+                    nfsetipos.tcInfNfse nfseDest = nfses[i].Nfse.InfNfse;
+                    ConverteNfse(nfseOrig, nfseDest);
+                }
                 ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)dest.Item).CompNfse = nfses;
             }
             return dest;
@@ -787,7 +789,7 @@ namespace plugins
                 ConverteListaMensagemRetorno((nfse_webiss2_gotardo.ListaMensagemRetorno)orig.Item, (nfsetipos.ListaMensagemRetorno)dest.Item);
             }
             // Se for um cancelamento
-            if (orig.Item.GetType() == typeof(nfse_webiss2_gotardo.tcCancelamentoNfse))
+            if (orig.Item.GetType() == typeof(nfse_webiss2_gotardo.tcRetCancelamento))
             {
                 nfse_webiss2_gotardo.tcRetCancelamento respOrig = (nfse_webiss2_gotardo.tcRetCancelamento)orig.Item;
                 if (respOrig.NfseCancelamento == null)
@@ -942,7 +944,7 @@ namespace plugins
                 // Formatting to a day and parsing it back throws away the time of day, so
                 // 2020-11-11 14:30 becomes 2020-11-11 00:00. The invariant culture fixes "/" as
                 // the separator in both steps.
-                DateTime dtdataEmissao = DateTime.ParseExact(infOrig.Rps.DataEmissao.ToString("dd/MM/yyyy"), "dd/MM/yyyy", pt);
+                DateTime dtdataEmissao = DateTime.ParseExact(infOrig.Rps.DataEmissao.ToString("dd/MM/yyyy", pt), "dd/MM/yyyy", pt);
 
                 infDest.Rps.DataEmissao = dtdataEmissao;
 

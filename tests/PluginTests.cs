@@ -40,6 +40,12 @@ public class PluginTests : IDisposable
             return (T)new XmlSerializer(typeof(T)).Deserialize(f);
     }
 
+    // Uma resposta da prestadora, já sem o envelope SOAP
+    private static T Prestadora<T>(string xml)
+    {
+        return (T)new XmlSerializer(typeof(T)).Deserialize(new StringReader("<" + typeof(T).Name + " xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + xml + "</" + typeof(T).Name + ">"));
+    }
+
     private static string NumeroPrefeitura(int sequencia)
     {
         return DateTime.Now.Year + sequencia.ToString("D11");
@@ -95,6 +101,15 @@ public class PluginTests : IDisposable
         string resposta = "";
         plugin.BeltaroConsultarLoteRps(Le<BeltaroConsultarLoteRpsEnvio>("consulta-lote.xml"), url, null, ref resposta);
         Assert.Equal(new[] { "101", "102" }, XDocument.Parse(resposta).Descendants(ns + "IdentificacaoRps").Select(i => Valor(i, "Numero")));
+
+        // A conversão da resposta da prestadora: todas as notas da lista, e a lista de mensagens
+        plugins.plugin_webiss2_gotardo conversor = new plugins.plugin_webiss2_gotardo();
+        string comp = "<CompNfse><Nfse><InfNfse><Numero>1</Numero><PrestadorServico><IdentificacaoPrestador><CpfCnpj><Cnpj>11222333000181</Cnpj></CpfCnpj></IdentificacaoPrestador></PrestadorServico>"
+            + "<DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Servico/></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse>";
+        string lista = "<Situacao>4</Situacao><ListaNfse>" + comp + comp + "</ListaNfse>";
+        string erro = "<Situacao>3</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E04</Codigo></MensagemRetorno></ListaMensagemRetorno>";
+        Assert.Equal(2, ((ConsultarLoteRpsRespostaListaNfse)conversor.ConverteConsultarLoteRpsResposta(Prestadora<nfse_webiss2_gotardo.ConsultarLoteRpsResposta>(lista), lista).Item).CompNfse.Length);
+        Assert.Equal("E04", ((ListaMensagemRetorno)conversor.ConverteConsultarLoteRpsResposta(Prestadora<nfse_webiss2_gotardo.ConsultarLoteRpsResposta>(erro), "<r>" + erro + "</r>").Item).MensagemRetorno[0].Codigo);
     }
 
     [Fact]
@@ -127,6 +142,10 @@ public class PluginTests : IDisposable
         plugin.BeltaroCancelarNfse(envio, url, null, ref resposta);
         XElement pedido = XDocument.Parse(resposta).Root.Element(ns + "RetCancelamento").Descendants(ns + "IdentificacaoNfse").Single();
         Assert.Equal("1", Valor(pedido, "Numero"));
+
+        // A conversão de um RetCancelamento da prestadora
+        nfse_webiss2_gotardo.CancelarNfseResposta ret = Prestadora<nfse_webiss2_gotardo.CancelarNfseResposta>("<RetCancelamento><NfseCancelamento><Confirmacao><DataHora>2026-12-14T10:00:00</DataHora></Confirmacao></NfseCancelamento></RetCancelamento>");
+        Assert.Equal(new DateTime(2026, 12, 14, 10, 0, 0), ((RetCancelamento)new plugins.plugin_webiss2_gotardo().ConverteCancelarNfseResposta(ret).Item).NfseCancelamento[0].Confirmacao.DataHora);
     }
 
     [Fact]
