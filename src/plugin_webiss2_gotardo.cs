@@ -940,11 +940,11 @@ namespace plugins
                     infDest.Rps.IdentificacaoRps.Tipo = infOrig.Rps.IdentificacaoRps.Tipo;
                 }
 
-                CultureInfo pt = CultureInfo.InvariantCulture;
+                CultureInfo invariante = CultureInfo.InvariantCulture;
                 // Formatting to a day and parsing it back throws away the time of day, so
                 // 2020-11-11 14:30 becomes 2020-11-11 00:00. The invariant culture fixes "/" as
                 // the separator in both steps.
-                DateTime dtdataEmissao = DateTime.ParseExact(infOrig.Rps.DataEmissao.ToString("dd/MM/yyyy", pt), "dd/MM/yyyy", pt);
+                DateTime dtdataEmissao = DateTime.ParseExact(infOrig.Rps.DataEmissao.ToString("dd/MM/yyyy", invariante), "dd/MM/yyyy", invariante);
 
                 infDest.Rps.DataEmissao = dtdataEmissao;
 
@@ -1125,7 +1125,7 @@ namespace plugins
             }
 
 
-            string versao = "2";
+            string incentivoFiscal = "2";
             XmlNodeList emissao = doc.GetElementsByTagName("DataEmissao", "*");
             XmlNodeList codVer = doc.GetElementsByTagName("CodigoVerificacao", "*");
 
@@ -1171,9 +1171,8 @@ namespace plugins
                 resposta = resposta + "<OptanteSimplesNacional>" + oNLOptanteSimples[0].InnerText + "</OptanteSimplesNacional>";
 
 
-            // IncentivoFiscal is always filled with the constant "2", held in the local variable
-            // named versao.
-            resposta = resposta + "<IncentivoFiscal>" + versao + "</IncentivoFiscal>";
+            // IncentivoFiscal is always filled with the constant "2".
+            resposta = resposta + "<IncentivoFiscal>" + incentivoFiscal + "</IncentivoFiscal>";
 
             resposta = resposta + "</InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse>";
             return resposta;
