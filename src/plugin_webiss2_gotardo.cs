@@ -661,7 +661,7 @@ namespace plugins
             {
                 dest.Item = new nfsetipos.ConsultarLoteRpsRespostaListaNfse();
                 // Every CompNfse is converted. A ListaNfse without any CompNfse throws here.
-                nfse_webiss2_gotardo.ConsultarLoteRpsRespostaListaNfse respCons = ((nfse_webiss2_gotardo.ConsultarLoteRpsRespostaListaNfse)orig.Item);
+                nfse_webiss2_gotardo.ConsultarLoteRpsRespostaListaNfse respCons = (nfse_webiss2_gotardo.ConsultarLoteRpsRespostaListaNfse)orig.Item;
                 nfsetipos.tcCompNfse[] nfses = new nfsetipos.tcCompNfse[respCons.CompNfse.Length];
                 for (int i = 0; i < nfses.Length; i++)
                 {
@@ -670,7 +670,7 @@ namespace plugins
                     // The host's version label is fixed at "2.00", whatever the service sent.
                     nfses[i].Nfse.versao = "2.00";
                     nfses[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                    nfse_webiss2_gotardo.tcInfNfse nfseOrig = (respCons.CompNfse[i].Nfse).InfNfse;
+                    nfse_webiss2_gotardo.tcInfNfse nfseOrig = respCons.CompNfse[i].Nfse.InfNfse;
                     nfsetipos.tcInfNfse nfseDest = nfses[i].Nfse.InfNfse;
                     ConverteNfse(nfseOrig, nfseDest);
                 }
@@ -710,8 +710,7 @@ namespace plugins
                 nfseDest.Nfse = new nfsetipos.tcNfse();
                 nfseDest.Nfse.InfNfse = new nfsetipos.tcInfNfse();
                 nfse_webiss2_gotardo.tcInfNfse nfseOrig = ((nfse_webiss2_gotardo.tcCompNfse)orig.Item).Nfse.InfNfse;
-                nfsetipos.tcInfNfse _nfseDest = nfseDest.Nfse.InfNfse;
-                ConverteNfse(nfseOrig, _nfseDest);
+                ConverteNfse(nfseOrig, nfseDest.Nfse.InfNfse);
                 dest.Item = nfseDest;
             }
             return dest;
@@ -745,7 +744,7 @@ namespace plugins
             else if (orig.Item.GetType() == typeof(nfse_webiss2_gotardo.ConsultarNfseFaixaRespostaListaNfse))
             {
                 dest.Item = new nfsetipos.ConsultarNfseFaixaRespostaListaNfse();
-                nfse_webiss2_gotardo.ConsultarNfseFaixaRespostaListaNfse respCons = ((nfse_webiss2_gotardo.ConsultarNfseFaixaRespostaListaNfse)orig.Item);
+                nfse_webiss2_gotardo.ConsultarNfseFaixaRespostaListaNfse respCons = (nfse_webiss2_gotardo.ConsultarNfseFaixaRespostaListaNfse)orig.Item;
                 nfsetipos.tcCompNfse[] nfses = new nfsetipos.tcCompNfse[respCons.CompNfse.Length];
                 for (int i = 0; i < nfses.Length; i++)
                 {
@@ -753,7 +752,7 @@ namespace plugins
                     nfses[i].Nfse = new nfsetipos.tcNfse();
                     nfses[i].Nfse.versao = "2.00";
                     nfses[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                    nfse_webiss2_gotardo.tcInfNfse nfseOrig = (respCons.CompNfse[i].Nfse).InfNfse;
+                    nfse_webiss2_gotardo.tcInfNfse nfseOrig = respCons.CompNfse[i].Nfse.InfNfse;
                     nfsetipos.tcInfNfse nfseDest = nfses[i].Nfse.InfNfse;
                     ConverteNfse(nfseOrig, nfseDest);
                 }
@@ -767,7 +766,7 @@ namespace plugins
             nfse_webiss2_gotardo.CancelarNfseEnvio dest = new nfse_webiss2_gotardo.CancelarNfseEnvio();
             dest.Pedido = new nfse_webiss2_gotardo.tcPedidoCancelamento();
             dest.Pedido.InfPedidoCancelamento = new nfse_webiss2_gotardo.tcInfPedidoCancelamento();
-            dest.Pedido.InfPedidoCancelamento.Id = (orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.Id);
+            dest.Pedido.InfPedidoCancelamento.Id = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.Id;
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse = new nfse_webiss2_gotardo.tcIdentificacaoNfse();
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj = new nfse_webiss2_gotardo.tcCpfCnpj();
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_webiss2_gotardo.ItemChoiceType.Cnpj : nfse_webiss2_gotardo.ItemChoiceType.Cpf;
@@ -877,8 +876,7 @@ namespace plugins
             nfseDest.NfseSubstituida = null;
             nfseDest.OutrasInformacoes = null;
 
-            nfse_webiss2_gotardo.tcInfDeclaracaoPrestacaoServico infOrig = new nfse_webiss2_gotardo.tcInfDeclaracaoPrestacaoServico();
-            infOrig = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico;
+            nfse_webiss2_gotardo.tcInfDeclaracaoPrestacaoServico infOrig = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico;
 
             // Valores da Nota
             if (infOrig.Servico != null && infOrig.Servico.Valores != null)
@@ -1108,11 +1106,9 @@ namespace plugins
             string tipoRPS = oNLIdentificacaoRps != null && oNLIdentificacaoRps.Count > 0 ? oNLIdentificacaoRps[0].ChildNodes[2].InnerText : "";
             string datEmiRPS = "";
 
-            string numero = "";
-
             // oNLNumero[0] is not guarded: a reply with no Numero element raises
             // NullReferenceException, which the caller catches.
-            numero = VerificaNumeroNfseParam(cnpj, oNLNumero[0].InnerText);
+            string numero = VerificaNumeroNfseParam(cnpj, oNLNumero[0].InnerText);
             if (oNLInfDeclaracaoPrestServico != null && oNLInfDeclaracaoPrestServico.Count > 0)
             {
                 // Takes the second child of InfDeclaracaoPrestacaoServico as the RPS emission
@@ -1154,8 +1150,7 @@ namespace plugins
             // Nota Nfse substituída
             if (oNLNfseSubstituida != null && oNLNfseSubstituida.Count > 0)
             {
-                string xNfseSubstituida = "";
-                xNfseSubstituida = VerificaNumeroNfseParam(cnpj, oNLNfseSubstituida[0].InnerText);
+                string xNfseSubstituida = VerificaNumeroNfseParam(cnpj, oNLNfseSubstituida[0].InnerText);
                 resposta = resposta + "<NfseSubstituida>" + xNfseSubstituida + "</NfseSubstituida>";
             }
 
@@ -1228,8 +1223,7 @@ namespace plugins
             // written as Cnpj.
             String DataHoraCanc = System.DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 
-            String numeroNfse = ""; 
-            numeroNfse = VerificaNumeroNfseParam(CNPJ, numero);
+            String numeroNfse = VerificaNumeroNfseParam(CNPJ, numero);
         
             String resposta = "<RetCancelamento><NfseCancelamento versao=\"2.01\"><Confirmacao><Pedido><InfPedidoCancelamento>" +
                 "<IdentificacaoNfse><Numero>" + numeroNfse + "</Numero>" +
@@ -1246,7 +1240,6 @@ namespace plugins
         private void ConverteListaMensagemRetorno(string psXmlResp, nfsetipos.ListaMensagemRetorno dest, ref sbyte piSituacao)
         {
             XmlDocument xmlResp = new XmlDocument();
-            xmlResp = new XmlDocument();
             xmlResp.XmlResolver = null;
             xmlResp.LoadXml(psXmlResp);
             XmlNodeList oNLMensagemRetorno = xmlResp.GetElementsByTagName("MensagemRetorno", "*");
